@@ -1,0 +1,8 @@
+namespace QGDocument;
+
+using System.Text.Json.Serialization;
+
+[JsonSerializable(typeof(ConvertResult))]
+[JsonSerializable(typeof(ConvertError))]
+[JsonSerializable(typeof(ProgressFrame))]
+internal sealed partial class QgJson : JsonSerializerContext;
