@@ -136,7 +136,8 @@ public class DocumentCore
         {
             foreach (var run in paragraph.Runs)
             {
-                var font = new XFont(run.FontName, size);
+                // The substitution is applied here, not in the resolver: PDFsharp caches what a family resolved to.
+                var font = new XFont(FontSubstitutes.GetValueOrDefault(run.FontName, run.FontName), size);
                 // Each word keeps the spaces after it, so the runs join as they were written.
                 foreach (var word in System.Text.RegularExpressions.Regex.Split(run.Text, "(?<= )").Where(w => w != ""))
                 {
@@ -161,13 +162,9 @@ public class DocumentCore
         return pdf;
     }
 
-    /// <summary>The font file of a family: its substitute's if it has one, else the file under
-    /// /usr/share/fonts named after the family, else DejaVu Sans.</summary>
-    private static string FontFile(string family)
-    {
-        var name = (FontSubstitutes.TryGetValue(family, out var substitute) ? substitute : family).Replace(" ", "");
-        return Directory.EnumerateFiles(FontFolder, name + ".ttf", SearchOption.AllDirectories).FirstOrDefault() ?? DefaultFont;
-    }
+    /// <summary>The font file under /usr/share/fonts named after the family, else DejaVu Sans.</summary>
+    private static string FontFile(string family) =>
+        Directory.EnumerateFiles(FontFolder, family.Replace(" ", "") + ".ttf", SearchOption.AllDirectories).FirstOrDefault() ?? DefaultFont;
 
     private sealed class FontResolver : IFontResolver
     {
