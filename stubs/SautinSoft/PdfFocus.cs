@@ -238,11 +238,15 @@ public class PdfFocus
 
     private void SaveImage(SKBitmap bitmap, string file)
     {
-        var format = ImageOptions.ImageFormat;
-        if (format is CImageOptions.ImageFormats.Png or CImageOptions.ImageFormats.Jpeg)
+        if (ImageOptions.ImageFormat == CImageOptions.ImageFormats.Png)
         {
-            using var data = bitmap.Encode(format == CImageOptions.ImageFormats.Png ? SKEncodedImageFormat.Png : SKEncodedImageFormat.Jpeg, 90);
-            File.WriteAllBytes(file, data.ToArray());
+            File.WriteAllBytes(file, Png(bitmap));
+            return;
+        }
+        if (ImageOptions.ImageFormat == CImageOptions.ImageFormats.Jpeg)
+        {
+            using var jpeg = bitmap.Encode(SKEncodedImageFormat.Jpeg, 90);
+            File.WriteAllBytes(file, jpeg.ToArray());
             return;
         }
         // Skia encodes only PNG, JPEG and WebP: ImageSharp picks its encoder from the extension.
