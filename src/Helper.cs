@@ -67,8 +67,7 @@ namespace QGDocument
         /// <returns></returns>
         public static object PdfToWord(string source, string target, IDictionary<string, object> conversionOptions)
         {
-            var pdfFullPath = source;
-            var file = Path.GetFileNameWithoutExtension(pdfFullPath);
+            var file = Path.GetFileNameWithoutExtension(source);
             // A missing, null or other "word_format" value falls back to DOCX. The comparison
             // ignores case, so "RTF" also selects RTF.
             var isRtf = conversionOptions.TryGetValue("word_format", out var wf) && wf != null && wf.ToString().ToLowerInvariant() == "rtf";
@@ -77,19 +76,18 @@ namespace QGDocument
             // with a directory separator. For example, "/out/" + "report" + ".docx" gives
             // "/out/report.docx".
             var outputFile = GetUniqueFilename(target + file + format);
-            var options = conversionOptions;
             CWordOptions.eWordDocument wordFormat = isRtf ? CWordOptions.eWordDocument.Rtf : CWordOptions.eWordDocument.Docx;
 
             var pdfFocus = new PdfFocus();
             PdfFocus.SetLicense(PdfLicense);
-            pdfFocus.OpenPdf(pdfFullPath);
+            pdfFocus.OpenPdf(source);
 
             if (pdfFocus.PageCount > 0)
             {
                 pdfFocus.WordOptions.Format = wordFormat;
 
                 // Apply additional options from the commandline processor
-                var mode = options["mode"].ToString();
+                var mode = conversionOptions["mode"].ToString();
                 if (mode == "flowing")
                 {
                     pdfFocus.WordOptions.RenderMode = CWordOptions.eRenderMode.Flowing;
@@ -106,7 +104,7 @@ namespace QGDocument
                 }
                 // Only the exact lowercase string "false" disables the flag. Any other value, such
                 // as "False" or "0", enables it. The key must exist, or the indexer throws.
-                if (options["detect_tables"].ToString() == "false")
+                if (conversionOptions["detect_tables"].ToString() == "false")
                 {
                     pdfFocus.WordOptions.DetectTables = false;
                 }
@@ -114,7 +112,7 @@ namespace QGDocument
                 {
                     pdfFocus.WordOptions.DetectTables = true;
                 }
-                if (options["keep_char_scale_spacing"].ToString() == "false")
+                if (conversionOptions["keep_char_scale_spacing"].ToString() == "false")
                 {
                     pdfFocus.WordOptions.KeepCharScaleAndSpacing = false;
                 }
@@ -122,7 +120,7 @@ namespace QGDocument
                 {
                     pdfFocus.WordOptions.KeepCharScaleAndSpacing = true;
                 }
-                if (options["show_invisible_text"].ToString() == "false")
+                if (conversionOptions["show_invisible_text"].ToString() == "false")
                 {
                     pdfFocus.WordOptions.ShowInvisibleText = false;
                 }
@@ -146,14 +144,12 @@ namespace QGDocument
         /// <returns></returns>
         public static object PdfToExcel(string source, string target, IDictionary<string, object> conversionOptions)
         {
-            var pdfFullPath = source;
-            var file = Path.GetFileNameWithoutExtension(pdfFullPath);
-            var format = ".xlsx";
-            var outputFile = GetUniqueFilename(target + file + format);
+            var file = Path.GetFileNameWithoutExtension(source);
+            var outputFile = GetUniqueFilename(target + file + ".xlsx");
 
             var pdfFocus = new PdfFocus();
             PdfFocus.SetLicense(PdfLicense);
-            pdfFocus.OpenPdf(pdfFullPath);
+            pdfFocus.OpenPdf(source);
 
             if (pdfFocus.PageCount > 0)
             {
@@ -313,23 +309,21 @@ namespace QGDocument
         /// <returns></returns>
         public static object PdfToImg(string source, string target, IDictionary<string, object> conversionOptions)
         {
-            var pdfFullPath = source;
-            var file = Path.GetFileNameWithoutExtension(pdfFullPath);
-            var options = conversionOptions;
+            var file = Path.GetFileNameWithoutExtension(source);
             // extension of the page file names PdfFocus writes
             string imageExt;
 
             var pdfFocus = new PdfFocus();
             PdfFocus.SetLicense(PdfLicense);
-            pdfFocus.OpenPdf(pdfFullPath);
+            pdfFocus.OpenPdf(source);
 
             if (pdfFocus.PageCount > 0)
             {
                 // Apply additional options from the commandline processor
-                var target_format = options["target_format"].ToString();
+                var target_format = conversionOptions["target_format"].ToString();
                 // "dpi" must be present and a whole number, or int.Parse throws before anything is
                 // rendered.
-                var resolution = int.Parse(options["dpi"].ToString());
+                var resolution = int.Parse(conversionOptions["dpi"].ToString());
 
                 // A format other than these five leaves the PdfFocus default image format.
                 // imageExt below still uses the raw option value for that case.
@@ -418,8 +412,7 @@ namespace QGDocument
         public static object WordToPdf(string source, string target, IDictionary<string, object> conversionOptions)
         {
             var file = Path.GetFileNameWithoutExtension(source);
-            var format = ".pdf";
-            var outputFile = GetUniqueFilename(target + file + format);
+            var outputFile = GetUniqueFilename(target + file + ".pdf");
 
             DocumentCore.SetLicense(DocLicense);
             // The normalizing steps run only when OfficeFidelity is enabled. Otherwise the source
@@ -476,8 +469,7 @@ namespace QGDocument
         public static object CompressPdf(string source, string target, IDictionary<string, object> conversionOptions)
         {
             var file = Path.GetFileNameWithoutExtension(source);
-            var format = ".pdf";
-            var outputFile = GetUniqueFilename(target + file + format);
+            var outputFile = GetUniqueFilename(target + file + ".pdf");
 
             DocumentCore.SetLicense(DocLicense);
 
@@ -510,14 +502,12 @@ namespace QGDocument
         public static object PDFtoPDFA(string source, string target, IDictionary<string, object> conversionOptions)
         {
             var file = Path.GetFileNameWithoutExtension(source);
-            var format = ".pdf";
-            var outputFile = GetUniqueFilename(target + file + format);
-            var options = conversionOptions;
+            var outputFile = GetUniqueFilename(target + file + ".pdf");
 
             DocumentCore.SetLicense(DocLicense);
 
             // Apply additional options from the commandline processor
-            var validation = options["pdfa_validation"].ToString();
+            var validation = conversionOptions["pdfa_validation"].ToString();
 
             try
             {
@@ -578,8 +568,7 @@ namespace QGDocument
         public static object ProtectPDF(string source, string target, IDictionary<string, object> conversionOptions)
         {
             var file = Path.GetFileNameWithoutExtension(source);
-            var format = ".pdf";
-            var outputFile = GetUniqueFilename(target + file + format);
+            var outputFile = GetUniqueFilename(target + file + ".pdf");
 
             var pdfDocument = PdfReader.Open(source);
             PdfSecuritySettings securitySettings = pdfDocument.SecuritySettings;
