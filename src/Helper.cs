@@ -157,14 +157,14 @@ namespace QGDocument
                 pdfFocus.ExcelOptions.ConvertNonTabularDataToSpreadsheet = true;
                 // Include all non-tabular data and images to the spreadsheet
                 pdfFocus.ExcelOptions.PreservePageLayout = true;
-                //3. Set a culture
-                var values = new System.Globalization.CultureInfo("en-US");
+                // Set a culture
+                var culture = new System.Globalization.CultureInfo("en-US");
                 // The number format copies the en-US culture but swaps the separators, so 1234.5
                 // is read and written as "1.234,5". The two separators must stay different, or
                 // numbers become ambiguous.
-                values.NumberFormat.NumberDecimalSeparator = ",";
-                values.NumberFormat.NumberGroupSeparator = ".";
-                pdfFocus.ExcelOptions.CultureInfo = values;
+                culture.NumberFormat.NumberDecimalSeparator = ",";
+                culture.NumberFormat.NumberGroupSeparator = ".";
+                pdfFocus.ExcelOptions.CultureInfo = culture;
 
                 return Rendered(pdfFocus.ToExcel(outputFile));
             }
@@ -263,10 +263,10 @@ namespace QGDocument
                 return NoReadablePages(); // an unreadable document has nothing to extract
             }
 
-            List<PdfFocus.PdfImage> list = pdfFocus.ExtractImages();
+            List<PdfFocus.PdfImage> images = pdfFocus.ExtractImages();
             // Both null and an empty list mean there is no image. That case throws rather than
             // returning a success code.
-            if (list == null || list.Count == 0)
+            if (images == null || images.Count == 0)
             {
                 // A text-only PDF has legitimately nothing to extract:
                 // fail loudly instead of looking like an empty success
@@ -274,9 +274,9 @@ namespace QGDocument
             }
 
             var written = 0;
-            for (int i = 0; i < list.Count; i++)
+            for (int i = 0; i < images.Count; i++)
             {
-                PdfFocus.PdfImage picture = list[i];
+                PdfFocus.PdfImage picture = images[i];
                 if (picture != null && picture.Picture != null)
                 {
                     // The page number makes the target name independent of list order
@@ -295,7 +295,7 @@ namespace QGDocument
             // instead of reporting success with no files.
             if (written == 0)
             {
-                throw new InvalidOperationException("Found " + list.Count.ToString() + " image(s) in " + file + " but none could be decoded");
+                throw new InvalidOperationException("Found " + images.Count + " image(s) in " + file + " but none could be decoded");
             }
             return 0; // the command-line 'result != 0' check needs a success value
         }
@@ -357,15 +357,15 @@ namespace QGDocument
                 // check must use that same extension to find existing files.
                 imageExt = target_format == "tiff" ? "tif" : target_format;
                 // output folder PdfFocus should write the rendered pages into
-                var p_filePath = Path.TrimEndingDirectorySeparator(target);
-                Func<string, bool> fileExists = (string str) =>
+                var outputFolder = Path.TrimEndingDirectorySeparator(target);
+                Func<string, bool> fileExists = prefix =>
                 {
                     // Page files are assumed to be named prefix + page number + extension, for
                     // pages 1 to PageCount. A prefix is rejected if even one of those names
                     // already exists.
                     for (int i = 1; i <= pdfFocus.PageCount; i++)
                     {
-                        if (File.Exists(target + str + i.ToString() + "." + imageExt))
+                        if (File.Exists(target + prefix + i + "." + imageExt))
                         {
                             return true;
                         }
@@ -384,15 +384,15 @@ namespace QGDocument
                     pageFilename = file + " (" + n.ToString() + ")";
                     n++;
                 }
-                var @return = Rendered(pdfFocus.ToImages(p_filePath, pageFilename, out string[] imageFileNames));
+                var result = Rendered(pdfFocus.ToImages(outputFolder, pageFilename, out string[] imageFileNames));
 
                 // A document PdfFocus renders nothing from is a failure,
                 // not a document with zero pages
-                if (@return == 0 && (imageFileNames == null || imageFileNames.Length == 0))
+                if (result == 0 && (imageFileNames == null || imageFileNames.Length == 0))
                 {
                     throw new InvalidOperationException("PDF to image produced no files for target_format=" + target_format);
                 }
-                return @return;
+                return result;
             }
 
             // No page of the document could be read (malformed input)
