@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Diagnostics;
-using System.Runtime;
-using System.Runtime.InteropServices;
-using System.Text.Encodings.Web;
 using System.Text.RegularExpressions;
 using System.Text.Json;
 
@@ -280,10 +277,10 @@ namespace QGDocument
                 if (picture != null && picture.Picture != null)
                 {
                     // The page number makes the target name independent of list order
-                    var outputFile = GetUniqueFilename(target + file + "_p" + (picture.PageNumber + 1).ToString() + "_" + (i + 1).ToString() + ".png");
+                    var outputFile = GetUniqueFilename(target + file + "_p" + (picture.PageNumber + 1) + "_" + (i + 1) + ".png");
                     using (SKImage img = SKImage.FromBitmap(picture.Picture))
                     using (SKData imgEncoded = img.Encode(SKEncodedImageFormat.Png, 100))
-                    using (Stream outputStream = System.IO.File.OpenWrite(outputFile))
+                    using (Stream outputStream = File.OpenWrite(outputFile))
                     {
                         imgEncoded.SaveTo(outputStream);
                     }
@@ -381,7 +378,7 @@ namespace QGDocument
                 // of this document would overwrite an existing file.
                 while (fileExists(pageFilename))
                 {
-                    pageFilename = file + " (" + n.ToString() + ")";
+                    pageFilename = file + " (" + n + ")";
                     n++;
                 }
                 var result = Rendered(pdfFocus.ToImages(outputFolder, pageFilename, out string[] imageFileNames));
@@ -1028,7 +1025,7 @@ namespace QGDocument
                     fullPath = Path.Combine(location, String.Format("{0} ({1}){2}", name, n++, ext));
                 }
                 while (File.Exists(fullPath)); // Check if this file exists
-            };
+            }
 
             return fullPath;
         }
