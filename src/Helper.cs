@@ -56,7 +56,7 @@ namespace QGDocument
         private static readonly string DocLicense = License.Document;
 
         /// <summary>
-        /// Takes a PDF paragraph and converts it to a Word document
+        /// Takes a PDF file and converts it to a Word document
         /// </summary>
         /// <param name="source">Path to the source file</param>
         /// <param name="target">Path to the target (output) file</param>
@@ -133,7 +133,7 @@ namespace QGDocument
         }
 
         /// <summary>
-        /// Takes a PDF paragraph and converts it to an Excel spreadsheet
+        /// Takes a PDF file and converts it to an Excel spreadsheet
         /// </summary>
         /// <param name="source">Path to the source file</param>
         /// <param name="target">Path to the target (output) file</param>
