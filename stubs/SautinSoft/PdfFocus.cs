@@ -2,7 +2,7 @@
 // Written from this program's calls (src/Helper.cs): only the members it calls. The work is
 // handed on to served packages: PdfPig reads the PDF, its text and its embedded images,
 // DocumentFormat.OpenXml writes DOCX and XLSX, PDFtoImage (PDFium) renders pages, SkiaSharp
-// encodes PNG and JPEG, SixLabors.ImageSharp encodes TIFF, BMP and GIF.
+// encodes PNG, SixLabors.ImageSharp writes the page images with their dpi.
 // There is no licensed mode: SetLicense keeps nothing and no key turns anything on.
 using System.Globalization;
 using System.Net;
@@ -238,19 +238,16 @@ public class PdfFocus
 
     private void SaveImage(SKBitmap bitmap, string file)
     {
-        if (ImageOptions.ImageFormat == CImageOptions.ImageFormats.Png)
-        {
-            File.WriteAllBytes(file, Png(bitmap));
-            return;
-        }
+        // Skia encodes only PNG, JPEG and WebP and records no resolution: ImageSharp writes the dpi
+        // the page was rendered at (GIF has no field for it) and picks its encoder from the extension.
+        using var image = SixLabors.ImageSharp.Image.Load(Png(bitmap));
+        image.Metadata.ResolutionUnits = SixLabors.ImageSharp.Metadata.PixelResolutionUnit.PixelsPerInch;
+        image.Metadata.HorizontalResolution = image.Metadata.VerticalResolution = ImageOptions.Dpi;
         if (ImageOptions.ImageFormat == CImageOptions.ImageFormats.Jpeg)
         {
-            using var jpeg = bitmap.Encode(SKEncodedImageFormat.Jpeg, 90);
-            File.WriteAllBytes(file, jpeg.ToArray());
+            SixLabors.ImageSharp.ImageExtensions.SaveAsJpeg(image, file, new SixLabors.ImageSharp.Formats.Jpeg.JpegEncoder { Quality = 90 });
             return;
         }
-        // Skia encodes only PNG, JPEG and WebP: ImageSharp picks its encoder from the extension.
-        using var image = SixLabors.ImageSharp.Image.Load(Png(bitmap));
         SixLabors.ImageSharp.ImageExtensions.Save(image, file);
     }
 

@@ -82,11 +82,18 @@ public class PdfFocusTests : Job
     [InlineData("gif", "gif")]
     public void PdfToImageWritesEachPageAtTheDpi(string format, string ext)
     {
-        Finished(Run("pdftoimage", TwoPages(), new { target_format = format, dpi = 36 }).Frame);
+        Finished(Run("pdftoimage", TwoPages(), new { target_format = format, dpi = 150 }).Frame);
         foreach (var page in new[] { 1, 2 })
         {
             using var image = SixLabors.ImageSharp.Image.Load(Dir + "doc" + page + "." + ext);
-            Assert.Equal((306, 396), (image.Width, image.Height));
+            Assert.Equal(1275, image.Width);
+            Assert.InRange(image.Height, 1649, 1650); // PDFium's scale may round 1650 down.
+            var metadata = image.Metadata;
+            if (ext != "gif") // GIF has no resolution field.
+            {
+                Assert.Equal(150, metadata.ResolutionUnits == SixLabors.ImageSharp.Metadata.PixelResolutionUnit.PixelsPerMeter
+                    ? metadata.HorizontalResolution * 0.0254 : metadata.HorizontalResolution, 0.1);
+            }
         }
         Assert.False(File.Exists(Dir + "doc3." + ext));
     }
@@ -161,6 +168,10 @@ public class PdfFocusTests : Job
         var text = PdfText(Dir + "scan-searchable.pdf");
         Assert.Contains("Invoice", text);
         Assert.Contains("Payment", text);
+        using (var pdf = UglyToad.PdfPig.PdfDocument.Open(Dir + "scan-searchable.pdf"))
+        {
+            Assert.All(pdf.GetPages(), p => Assert.True(Math.Abs(p.Width - 612) < 1 && Math.Abs(p.Height - 792) < 1, p.Width + " x " + p.Height));
+        }
 
         Assert.Contains("Tesseract binary was not found", Error(Run("searchablepdf", source, new { tesseract_path = Dir + "none" }).Frame));
     }
