@@ -240,7 +240,8 @@ public class PdfFocus
     {
         // Skia encodes only PNG, JPEG and WebP and records no resolution: ImageSharp writes the dpi
         // the page was rendered at (GIF has no field for it) and picks its encoder from the extension.
-        using var image = SixLabors.ImageSharp.Image.Load(Png(bitmap));
+        using var rgba = bitmap.Copy(SKColorType.Rgba8888);
+        using var image = SixLabors.ImageSharp.Image.LoadPixelData<SixLabors.ImageSharp.PixelFormats.Rgba32>(rgba.GetPixelSpan(), rgba.Width, rgba.Height);
         image.Metadata.ResolutionUnits = SixLabors.ImageSharp.Metadata.PixelResolutionUnit.PixelsPerInch;
         image.Metadata.HorizontalResolution = image.Metadata.VerticalResolution = ImageOptions.Dpi;
         if (ImageOptions.ImageFormat == CImageOptions.ImageFormats.Jpeg)
